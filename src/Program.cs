@@ -15,7 +15,7 @@ internal static class Program
     private static void Main()
     {
         // Vérifie la licence avant d'afficher l'écran de connexion du coffre.
-        if (!LicenceGate.EnsureAsync().GetAwaiter().GetResult())
+        if (!LicenceGate.Ensure())
         {
             return;
         }

@@ -14,7 +14,7 @@ public static class LicenceGate
     /// (connexion par mémo réussie, ou connexion saisie via la
     /// fenêtre de login).
     /// </summary>
-    public static async Task<bool> EnsureAsync()
+    public static bool Ensure()
     {
         var reglages = LicenceSettings.Load();
         var client = new LicenceClient();
@@ -24,8 +24,10 @@ public static class LicenceGate
         {
             // A null here can mean refused credentials or an unreachable server; both fall through
             // to the login window.
-            var auto = await client.EssayerConnexionAsync(
-                reglages.Email, reglages.MotDePasseEnClair, reglages.Identifiant);
+            // Attente sur le thread principal (STA) : sans dispatcher WPF, un await reprendrait sur
+            // un thread MTA, où la fenêtre de login ci-dessous ne peut pas être créée.
+            var auto = client.EssayerConnexionAsync(
+                reglages.Email, reglages.MotDePasseEnClair, reglages.Identifiant).GetAwaiter().GetResult();
             if (auto is not null)
             {
                 LicenceSession.Current.Definir(auto);

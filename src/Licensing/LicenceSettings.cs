@@ -50,8 +50,8 @@ public sealed class LicenceSettings
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-            // Every property is written, including the computed EstRenseigne and
-            // MotDePasseEnClair, but only ProtectedPassword holds the password in protected form.
+            // Every property is written, including the computed EstRenseigne, but not
+            // MotDePasseEnClair: only ProtectedPassword holds the password, in protected form.
             File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch { /* impossible d'écrire : la connexion sera simplement redemandée */ }
@@ -64,6 +64,7 @@ public sealed class LicenceSettings
     }
 
     /// <summary>Retourne le mot de passe licence en clair.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
     public string MotDePasseEnClair => SecretProtector.Unprotect(ProtectedPassword);
 
     /// <summary>Enregistre la connexion : stocke le mot de passe protégé.</summary>

@@ -47,7 +47,7 @@ public partial class LicenceLoginWindow : Window
         try
         {
             var identifiant = IdentifiantBox.Text.Trim();
-            var resultat = await _client.EssayerConnexionAsync(email, motDePasse, identifiant);
+            var resultat = await _client.ConnexionAsync(email, motDePasse, identifiant);
             // A null result is a refusal from the server; network failures arrive as exceptions in
             // the catch below.
             if (resultat is null)
