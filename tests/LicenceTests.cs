@@ -32,7 +32,8 @@ public class LicenceTests
     public void Session_AccordeLesOptionsDuDernierResultatSeulement()
     {
         var session = LicenceSession.Current;
-        session.Definir(new ResultatConnexion("c1", "Compte", DateTime.UtcNow.AddDays(30), [new("COFFRE", "1")]));
+        var racine = new ResultatConnexion("c1", "Compte", DateTime.UtcNow.AddDays(30), [new("COFFRE", "1")]);
+        session.Definir(racine);
         Assert.True(session.APermission("COFFRE"));
         Assert.False(session.APermission("coffre"));
         Assert.False(session.APermission("EXPORT"));
@@ -42,7 +43,7 @@ public class LicenceTests
         Assert.True(session.APermission("EXPORT"));
         Assert.False(session.APermission("COFFRE"));
 
-        Assert.True(new ResultatConnexion("c1", "Compte", default, []).EstConnexionRacine);
+        Assert.True(racine.EstConnexionRacine);
         Assert.False(utilisateur.EstConnexionRacine);
     }
 
