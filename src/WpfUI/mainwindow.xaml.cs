@@ -263,14 +263,18 @@ public partial class MainWindow : Window
             "Confirmation", MessageBoxButton.YesNo, MessageBoxImage.Warning);
         if (confirm != MessageBoxResult.Yes) return;
 
+        // Copie du coffre actuel, remise en place si la vérification du coffre importé est annulée.
+        var copiePrecedente = Path.GetTempFileName();
         try
         {
+            VaultStore.Exporter(copiePrecedente);
             // The import file replaces the stored vault before it is verified, so from here the
             // file on disk is the imported one.
             VaultStore.Importer(dlg.FileName);
         }
         catch (Exception ex)
         {
+            File.Delete(copiePrecedente);
             MessageBox.Show(this, "Échec de l'import :\n" + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
@@ -280,9 +284,13 @@ public partial class MainWindow : Window
         var login = new LoginWindow { Owner = this, Title = "Vérifier le coffre importé" };
         if (login.ShowDialog() != true || login.CleMaitresse is null || login.Donnees is null)
         {
-            MessageBox.Show(this, "Import annulé — le coffre précédent reste actif tant que l'application n'est pas relancée.", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
+            // Le coffre précédent revient sur le disque, ainsi ses sauvegardes suivantes gardent son sel.
+            VaultStore.Importer(copiePrecedente);
+            File.Delete(copiePrecedente);
+            MessageBox.Show(this, "Import annulé — le coffre précédent reste actif.", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
+        File.Delete(copiePrecedente);
 
         _cle = login.CleMaitresse;
         _applications.Clear();
