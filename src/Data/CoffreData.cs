@@ -55,7 +55,7 @@ public static class VaultStore
     {
         // The 16-byte salt is the file's fixed-size prefix; Deverrouiller, ChargerAvecCle and
         // Sauvegarder all slice at offset 16.
-        var sel = CryptoHelpers.RandomBytes(16);
+        var sel = CryptoHelpers.RandomBytes(CryptoHelpers.SaltSize);
         var cle = CryptoHelpers.DeriveKey(motDePasse, sel);
         EcrireFichier(sel, cle, new CoffreData());
         return cle;
@@ -66,8 +66,8 @@ public static class VaultStore
     {
         var brut = File.ReadAllBytes(CheminFichier);
         // A file shorter than 16 bytes makes this range throw before any decryption is tried.
-        var sel = brut[..16];
-        var chiffre = brut[16..];
+        var sel = brut[..CryptoHelpers.SaltSize];
+        var chiffre = brut[CryptoHelpers.SaltSize..];
         // The same password with the stored salt must give the same key, otherwise Decrypt below
         // throws.
         var cle = CryptoHelpers.DeriveKey(motDePasse, sel);
@@ -82,7 +82,7 @@ public static class VaultStore
         var brut = File.ReadAllBytes(CheminFichier);
         // The salt is skipped but not used: the caller's key must already have been derived from
         // this file's salt.
-        var chiffre = brut[16..];
+        var chiffre = brut[CryptoHelpers.SaltSize..];
         var clair = CryptoHelpers.Decrypt(cle, chiffre); // lève si ce n'est pas la bonne clé
         return JsonSerializer.Deserialize<CoffreData>(System.Text.Encoding.UTF8.GetString(clair)) ?? new CoffreData();
     }
@@ -93,7 +93,7 @@ public static class VaultStore
         // The file must already exist; this reads the current salt so that the saved key stays
         // valid for the next unlock.
         var brut = File.ReadAllBytes(CheminFichier);
-        var sel = brut[..16];
+        var sel = brut[..CryptoHelpers.SaltSize];
         EcrireFichier(sel, cle, donnees);
     }
 
