@@ -8,7 +8,7 @@ namespace CoffreAdmin.Security;
 public static class CryptoHelpers
 {
     /// <summary>
-    /// PBKDF2-SHA256 salt and iteration count; changing either makes existing vaults underive to a
+    /// PBKDF2-SHA256 salt and iteration count; changing either makes existing vaults derive to a
     /// different key.
     /// </summary>
     public const int SaltSize = 16;
@@ -53,22 +53,20 @@ public static class CryptoHelpers
     /// <summary>Déchiffre. Lance une exception si le mot de passe est faux (authentification KO).</summary>
     public static byte[] Decrypt(byte[] key, byte[] blob)
     {
-        int nonceLen = GcmNonceSize;
-        int tagLen = GcmTagSize;
-        var cipherLen = blob.Length - nonceLen - tagLen;
+        var cipherLen = blob.Length - GcmNonceSize - GcmTagSize;
         // A blob shorter than 28 bytes cannot hold nonce and tag; exactly 28 decodes to empty
         // plaintext.
         if (cipherLen < 0) throw new CryptographicException("Donnees chiffrees invalides");
 
-        var nonce = new byte[nonceLen];
+        var nonce = new byte[GcmNonceSize];
         var ciphertext = new byte[cipherLen];
-        var tag = new byte[tagLen];
-        Buffer.BlockCopy(blob, 0, nonce, 0, nonceLen);
-        Buffer.BlockCopy(blob, nonceLen, ciphertext, 0, cipherLen);
-        Buffer.BlockCopy(blob, nonceLen + cipherLen, tag, 0, tagLen);
+        var tag = new byte[GcmTagSize];
+        Buffer.BlockCopy(blob, 0, nonce, 0, GcmNonceSize);
+        Buffer.BlockCopy(blob, GcmNonceSize, ciphertext, 0, cipherLen);
+        Buffer.BlockCopy(blob, GcmNonceSize + cipherLen, tag, 0, GcmTagSize);
 
         var plaintext = new byte[cipherLen];
-        using var aesGcm = new AesGcm(key, tagLen);
+        using var aesGcm = new AesGcm(key, GcmTagSize);
         // Throws if the tag does not match, whether from a wrong key or altered data.
         aesGcm.Decrypt(nonce, ciphertext, tag, plaintext);
         return plaintext;
