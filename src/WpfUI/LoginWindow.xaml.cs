@@ -149,7 +149,7 @@ public partial class LoginWindow : Window
         _ = MettreAJourEcranAsync();
     }
 
-    private void TxtPassword_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void TxtPassword_KeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Enter)
         {

@@ -30,8 +30,8 @@ public partial class MainWindow : Window
         // Groups by GroupeAffiche rather than Groupe, and the first sort key must match so each
         // group's items stay together.
         _vueApplications.GroupDescriptions.Add(new PropertyGroupDescription(nameof(EntreeApplication.GroupeAffiche)));
-        _vueApplications.SortDescriptions.Add(new System.ComponentModel.SortDescription(nameof(EntreeApplication.GroupeAffiche), System.ComponentModel.ListSortDirection.Ascending));
-        _vueApplications.SortDescriptions.Add(new System.ComponentModel.SortDescription(nameof(EntreeApplication.Nom), System.ComponentModel.ListSortDirection.Ascending));
+        _vueApplications.SortDescriptions.Add(new SortDescription(nameof(EntreeApplication.GroupeAffiche), ListSortDirection.Ascending));
+        _vueApplications.SortDescriptions.Add(new SortDescription(nameof(EntreeApplication.Nom), ListSortDirection.Ascending));
         ListeApplications.ItemsSource = _vueApplications;
     }
 
